@@ -272,7 +272,7 @@ public class DogGameNetworkManager : NetworkManager
         if (playerMove != null)
         {
             // The connection id becomes the player id; the host's local connection is usually 0.
-            playerMove.NetworkplayerId = (uint)conn.connectionId;
+            playerMove.playerId = (uint)conn.connectionId;
         }
         
         // Add player to connection
