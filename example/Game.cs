@@ -74,7 +74,7 @@ public static class Game
         return prefab;
     }
 
-    public static void Command(string line)
+    static void Command(string line)
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         int frames = 1;
@@ -94,7 +94,7 @@ public static class Game
     }
 
     /// <summary>A row a line from the top: . grass, ~ water, P player, D dog, o ball.</summary>
-    public static string MapText()
+    static string MapText()
     {
         Tilemap tilemap = map.GetComponent<Tilemap>();
         NetworkMapGenerator generator = map.GetComponent<NetworkMapGenerator>();

@@ -23,7 +23,6 @@ namespace UnityEngine
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         /// <summary>A live scene copy of a game object (a prefab asset or a scene object).</summary>
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
