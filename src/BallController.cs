@@ -99,7 +99,11 @@ public class BallController : NetworkBehaviour
         transform.SetParent(null);
 
         //Set position slightly in the throw direction so it doesn't immediately collide with the thrower
-        transform.position += (Vector3)(direction.normalized * 0.2f);
+        //(on a host the server's Throw has already done so)
+        if (!isServer)
+        {
+            transform.position += (Vector3)(direction.normalized * 0.2f);
+        }
 
         // rb is set in Start, so an RPC arriving before Start only moves the transform.
         if (rb != null)

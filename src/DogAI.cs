@@ -620,8 +620,12 @@ public class DogAI : NetworkBehaviour
         {
             Debug.LogError("DogAI: EMERGENCY - Attempted to drop ball in water! Finding grass tile...");
             FindNearestGrassTile();
-            currentState = DogState.FindingDropSpot;
-            return;
+            // With no grass found the drop target is the dog's own spot, so the ball is dropped here.
+            if (dropTarget != (Vector2)transform.position)
+            {
+                currentState = DogState.FindingDropSpot;
+                return;
+            }
         }
         
         Debug.Log("DogAI: Safety check passed - dropping ball on land");

@@ -51,9 +51,9 @@ public class DogGameNetworkManager : NetworkManager
             
             foreach (Renderer renderer in FindObjectsByType<Renderer>(FindObjectsSortMode.None))
             {
-                // A renderer's GameObject may also carry gameplay scripts, and those are disabled
-                // along with it.
-                renderer.gameObject.SetActive(false);
+                // Only the renderer is switched off: its GameObject may also carry a tilemap or
+                // gameplay scripts, and those keep running.
+                renderer.enabled = false;
             }
             
             foreach (Canvas canvas in FindObjectsByType<Canvas>(FindObjectsSortMode.None))
@@ -346,15 +346,20 @@ public class DogGameNetworkManager : NetworkManager
 
     public override void OnServerDisconnect(NetworkConnectionToClient conn)
     {
-        // Clean up player's ball when they disconnect
+        // Clean up player's ball and dog when they disconnect
         if (conn.identity != null)
         {
             PlayerMove playerMove = conn.identity.GetComponent<PlayerMove>();
             if (playerMove != null && playerMove.GetMyBall() != null)
             {
-                // Only the ball is destroyed here. The player object is removed by the base call
-                // afterwards, so GetMyBall must be read first.
+                // The ball and the dog are destroyed here. The player object is removed by the
+                // base call afterwards, so both must be read first.
                 NetworkServer.Destroy(playerMove.GetMyBall());
+            }
+            // The dog is spawned with server authority, so the base call would leave it behind.
+            if (playerMove != null && playerMove.GetMyDogGameObject() != null)
+            {
+                NetworkServer.Destroy(playerMove.GetMyDogGameObject());
             }
         }
         

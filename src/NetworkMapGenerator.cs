@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using UnityEngine.Tilemaps;
 
 /// <summary>
-/// Server-only map generation on a centred grid; clients only get a refresh RPC, not the tile data
-/// itself.
+/// Map generation on a centred grid: the server picks a seed, and clients build the same map from
+/// the synced seed.
 /// </summary>
 public class NetworkMapGenerator : NetworkBehaviour
 {
@@ -15,6 +15,7 @@ public class NetworkMapGenerator : NetworkBehaviour
     public int lakeCount = 5;
     public int minLakeSize = 10;
     public int maxLakeSize = 30;
+    [SyncVar] public int mapSeed; // Picked by the server; clients build the same map from it
     
     [Header("Tile References")]
     public AnimatedTile grassTile;
@@ -49,19 +50,21 @@ public class NetworkMapGenerator : NetworkBehaviour
                 waterTile = Resources.Load<AnimatedTile>("Water");
         }
         
-        // Only generate map on server
+        // The server generates the map from a seed it picks; a client generates the same map from
+        // the synced seed
         if (isServer)
         {
             Debug.Log("NetworkMapGenerator: Server generating shared map");
+            mapSeed = Random.Range(int.MinValue, int.MaxValue);
             GenerateMap();
         }
         else
         {
-            Debug.Log("NetworkMapGenerator: Client waiting for map data");
+            Debug.Log("NetworkMapGenerator: Client generating map from the server's seed");
+            GenerateMap();
         }
     }
     
-    [Server]
     private void GenerateMap()
     {
         // Tiles are loaded in Start, so this check covers both inspector and Resources lookups
@@ -72,6 +75,7 @@ public class NetworkMapGenerator : NetworkBehaviour
             return;
         }
         
+        Random.InitState(mapSeed);
         // Fill the entire map with grass
         for (int x = -mapWidth / 2; x < mapWidth / 2; x++)
         {
@@ -102,12 +106,11 @@ public class NetworkMapGenerator : NetworkBehaviour
         }
         
         // Tell clients to refresh their tilemap
-        RpcSendMapData();
+        if (isServer) RpcSendMapData();
         
         Debug.Log($"NetworkMapGenerator: Generated map with {lakeCount} lakes");
     }
     
-    [Server]
     private void GenerateLake(Vector3Int center, int size)
     {
         Queue<Vector3Int> queue = new Queue<Vector3Int>();
@@ -151,8 +154,8 @@ public class NetworkMapGenerator : NetworkBehaviour
         // Force tilemap refresh on client
         if (tilemap != null)
         {
-            // Clients only rebuild bounds and toggle the renderer here; the tiles placed on the
-            // server are not sent by this RPC.
+            // Clients only rebuild bounds and toggle the renderer here; they place the tiles
+            // themselves from the synced seed.
             tilemap.CompressBounds();
             if (tilemapRenderer != null)
             {

@@ -463,11 +463,12 @@ public class PlayerMove : NetworkBehaviour
                 return;
             }
             
+            GameObject dogObj = null;
             try
             {
                 // Spawn dog on a nearby grass tile
                 Vector3 spawnPos = FindSafeDogSpawnPosition();
-                GameObject dogObj = Instantiate(dogPrefab, spawnPos, Quaternion.identity);
+                dogObj = Instantiate(dogPrefab, spawnPos, Quaternion.identity);
                 DogAI dogScript = dogObj.GetComponent<DogAI>();
                 
                 if (dogScript == null)
@@ -496,9 +497,9 @@ public class PlayerMove : NetworkBehaviour
             catch (System.Exception e)
             {
                 Debug.LogError($"PlayerMove: Error spawning dog: {e.Message}");
-                if (myDogGameObject != null)
+                if (dogObj != null)
                 {
-                    DestroyImmediate(myDogGameObject);
+                    DestroyImmediate(dogObj);
                 }
                 myDog = null;
                 myDogGameObject = null;

@@ -67,6 +67,20 @@ public class DogTests
     }
 
     [Fact]
+    public void WithNoGrassInReachTheDogDropsTheBallWhereItStands()
+    {
+        PlayerMove player = Play.StartHost();
+        DogAI dog = player.GetMyDog();
+        GameObject ball = player.GetMyBall();
+        player.transform.position = new Vector3(0.5f, 0.5f, 0f);
+        Play.Frames(1, KeyCode.Space);
+        Play.Paint(0, 0, 30, Play.Water);
+        Play.Frames(600);
+        Assert.Null(ball.transform.parent);
+        Assert.Equal(State.Wait, dog.currentState);
+    }
+
+    [Fact]
     public void APlayingDogRunsAboutForThreeSecondsThenFollowsAgain()
     {
         Play.NewGame();

@@ -33,6 +33,26 @@ public class MapTests
     }
 
     [Fact]
+    public void AClientBuildsTheServersMapFromTheSyncedSeed()
+    {
+        Play.NewGame();
+        NetworkManager.singleton.StartServer();
+        Play.Frames(1);
+        // A remote client's copy of the Map: not spawned here, so it runs as a client would.
+        GameObject copy = new GameObject("ClientMap");
+        copy.SetActive(false);
+        Tilemap tiles = copy.AddComponent<Tilemap>();
+        copy.AddComponent<NetworkIdentity>();
+        copy.AddComponent<NetworkMapGenerator>().mapSeed = Play.Map.GetComponent<NetworkMapGenerator>().mapSeed;
+        copy.SetActive(true);
+        Play.Frames(1);
+        Assert.Equal(WaterIn(Play.Map, -50, 49), WaterIn(tiles, -50, 49));
+        for (int x = -50; x < 50; x++)
+            for (int y = -50; y < 50; y++)
+                Assert.Same(Play.Map.GetTile(new Vector3Int(x, y, 0)), tiles.GetTile(new Vector3Int(x, y, 0)));
+    }
+
+    [Fact]
     public void TheSinglePlayerMapRunsFrom0To99WithLakes()
     {
         Play.NewGame();

@@ -65,7 +65,7 @@ public class NetworkManagerTests
     }
 
     [Fact]
-    public void LeavingDestroysThePlayersBallThenThePlayer()
+    public void LeavingDestroysThePlayersBallAndDogThenThePlayer()
     {
         PlayerMove player = Play.StartHost();
         GameObject ball = player.GetMyBall(), dog = player.GetMyDogGameObject();
@@ -75,7 +75,7 @@ public class NetworkManagerTests
         Application.Quit();
         Assert.True(ball == null);
         Assert.True(player == null);
-        Assert.False(dog == null);
+        Assert.True(dog == null);
     }
 
     [Fact]
