@@ -50,19 +50,17 @@ public class NetworkMapGenerator : NetworkBehaviour
                 waterTile = Resources.Load<AnimatedTile>("Water");
         }
         
-        // The server generates the map from a seed it picks; a client generates the same map from
-        // the synced seed
+        // The server picks the seed; a client generates the same map from the synced seed
         if (isServer)
         {
             Debug.Log("NetworkMapGenerator: Server generating shared map");
             mapSeed = Random.Range(int.MinValue, int.MaxValue);
-            GenerateMap();
         }
         else
         {
             Debug.Log("NetworkMapGenerator: Client generating map from the server's seed");
-            GenerateMap();
         }
+        GenerateMap();
     }
     
     private void GenerateMap()
