@@ -494,16 +494,16 @@ public class DogGameNetworkManager : NetworkManager
                     Debug.Log($"DogGameNetworkManager: NetworkServer.Spawn completed");
                     
                     // Verify dog has required components for movement
-                    NetworkTransformUnreliable transform = dog.GetComponent<NetworkTransformUnreliable>();
+                    NetworkTransformUnreliable networkTransform = dog.GetComponent<NetworkTransformUnreliable>();
                     NetworkIdentity networkIdentity = dog.GetComponent<NetworkIdentity>();
                     
-                    if (transform != null && networkIdentity != null)
+                    if (networkTransform != null && networkIdentity != null)
                     {
                         Debug.Log($"DogGameNetworkManager: NetworkTransformUnreliable found - NetworkIdentity isOwned: {networkIdentity.isOwned}, isServer: {networkIdentity.isServer}, isClient: {networkIdentity.isClient}");
                     }
                     else
                     {
-                        Debug.LogWarning($"DogGameNetworkManager: Missing components - NetworkTransformUnreliable: {transform != null}, NetworkIdentity: {networkIdentity != null}");
+                        Debug.LogWarning($"DogGameNetworkManager: Missing components - NetworkTransformUnreliable: {networkTransform != null}, NetworkIdentity: {networkIdentity != null}");
                     }
                     
                     // Set on PlayerMove for easy access using proper setter
