@@ -156,13 +156,13 @@ public class DogAI : NetworkBehaviour
     {
         GameObject[] players = GameObject.FindGameObjectsWithTag("Player");
         Debug.Log($"DogAI: Looking for owner with netId {ownerId}. Found {players.Length} players.");
-        foreach (var p in players) {
-            var m = p.GetComponent<PlayerMove>();
-            if (m != null) {
-                Debug.Log($"DogAI: Checking player with netId {m.netId}");
+        foreach (var player in players) {
+            var playerMove = player.GetComponent<PlayerMove>();
+            if (playerMove != null) {
+                Debug.Log($"DogAI: Checking player with netId {playerMove.netId}");
                 // Use ownerId to match the specific player
-                if (m.netId == ownerId) {
-                    owner = m;
+                if (playerMove.netId == ownerId) {
+                    owner = playerMove;
                     Debug.Log($"DogAI: Found owner! {owner.name}");
                     break;
                 }
