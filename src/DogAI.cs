@@ -460,17 +460,16 @@ public class DogAI : NetworkBehaviour
         // Pick-up needs both closeness under 1 unit and CanBeCaught. The distance is the one
         // measured before this step's move.
         if (distToBall < 1.0f) {
-            BallController ball = targetBall.GetComponent<BallController>();
-            if (ball != null)
+            if (bc != null)
             {
                 Debug.Log($"DogAI: Dog attempting to pick up ball at distance {distToBall:F2}");
-                Debug.Log($"DogAI: Ball can be caught: {ball.CanBeCaught()}");
+                Debug.Log($"DogAI: Ball can be caught: {bc.CanBeCaught()}");
                 
                 // Only pick up if the ball CAN be caught (has landed)
-                if (ball.CanBeCaught())
+                if (bc.CanBeCaught())
                 {
                     Debug.Log($"DogAI: Dog picking up ball");
-                    ball.PickUp(transform);
+                    bc.PickUp(transform);
                     currentState = DogState.Returning;
                     isMoving = false;
                 }

@@ -542,8 +542,7 @@ public class PlayerMove : NetworkBehaviour
                 {
                     // CellToWorld returns the cell's corner. Adding 0.5 centres the position for
                     // 1-unit cells: cell (3, -2) with the grid at the origin gives (3.5, -1.5).
-                    Vector3 spawnPos = terrainTilemap.CellToWorld(checkCell) + new Vector3(0.5f, 0.5f, 0);
-                    return spawnPos;
+                    return terrainTilemap.CellToWorld(checkCell) + new Vector3(0.5f, 0.5f, 0);
                 }
             }
         }
