@@ -194,7 +194,7 @@ public class DogAI : NetworkBehaviour
             }
         }
 
-        // Enhanced server debugging
+        // Server-side debugging
         if (isServer && Input.GetKeyDown(KeyCode.D))
         {
             Debug.Log($"DogAI Server Debug - isMoving: {isMoving}, targetPosition: {targetPosition}, currentState: {currentState}");
@@ -213,7 +213,7 @@ public class DogAI : NetworkBehaviour
         // Clients should NOT run AI logic - only the server should
         if (!isServer) return;
 
-        // Add frequent server debugging
+        // Frequent server debugging
         if (Time.time % 2f < Time.deltaTime) // Every 2 seconds
         {
             Debug.Log($"DogAI Server Update: isServer={isServer}, currentState={currentState}, owner={(owner != null ? owner.name : "null")}");
@@ -319,7 +319,7 @@ public class DogAI : NetworkBehaviour
         
         float dist = Vector2.Distance(transform.position, owner.transform.position);
 
-        // Add debug for distance
+        // Debug the distance to the owner
         Debug.Log($"DogAI Server HandleWait: Distance to owner: {dist:F2}, followDistance: {followDistance}");
 
         if (dist > followDistance)

@@ -280,7 +280,7 @@ public class DogGameNetworkManager : NetworkManager
         
         Debug.Log($"Player {conn.connectionId} spawned at {spawnPos}");
         
-        // Add detailed server-side logging for coroutine execution
+        // Server-side logging for the coroutine
         Debug.Log($"DogGameNetworkManager: About to start SpawnPlayerObjectsOnServer coroutine for player {conn.connectionId}");
 
         // Schedule ball and dog spawning on terrain

@@ -582,7 +582,7 @@ public class PlayerMove : NetworkBehaviour
             CmdPickUpBall();
         }
         
-        // Check if ball needs pickup - add backup pickup system for stuck balls
+        // Check if ball needs pickup - backup pickup for stuck balls
         if (myBall != null)
         {
             bool hasBall = HasBall();
